@@ -17,7 +17,9 @@ namespace Updater.App.Services;
 // Cached for the lifetime of the instance (singleton expected at orchestrator level).
 public sealed class ConfigLoader
 {
-    public static readonly string ConfigUrl = "https://upd.alveto.example/download/updater/UpdateConfig.json";
+    // UPDATER_CONFIG_URL points the launcher at another update server; it is read once, at first use.
+    public static readonly string ConfigUrl = Environment.GetEnvironmentVariable("UPDATER_CONFIG_URL")
+        ?? "https://upd.alveto.example/download/updater/UpdateConfig.json";
 
     // Public key lives HERE ONLY, in code, compiled into the launcher. Never overridable by config.
     public static readonly byte[] HardcodedPublicKey = Convert.FromBase64String("VgyVWRsnE//t5j36sw7SaPhBLOl2XIjWPKnFYPs00Mk=");

@@ -57,7 +57,8 @@ public sealed class GameLauncher : IGameLauncher
             FileName = exePath,
             WorkingDirectory = Path.GetDirectoryName(exePath) ?? _paths.GameDir,
             UseShellExecute = true,
-            Verb = "runas",
+            // Off Windows .NET refuses every verb but "open".
+            Verb = OperatingSystem.IsWindows() ? "runas" : "open",
             Arguments = arguments ?? string.Empty
         };
 
