@@ -1,0 +1,98 @@
+using System.Security.Cryptography;
+using Updater.Shared.Models;
+using Updater.Shared.Net;
+using Updater.Shared.Pipeline;
+using Xunit;
+using static Updater.Shared.Pipeline.UpdatePlanner;
+
+namespace Updater.Tests;
+
+public class PipelineTests
+{
+    private static readonly HttpClient Http = HttpClientFactory.DownloadClient;
+
+    private static UpdatePipeline Pipeline(string scratch) => new(new DownloadService(Http), new MultiSourceDownloader(Http), scratch);
+
+    private static Task<UpdatePlan> Plan(string game, CheckMode mode, params FileEntry[] files) =>
+        new UpdatePlanner().BuildAsync(new Manifest { Files = files.ToList() }, game, mode);
+
+    [Fact]
+    public async Task ADeadMirrorRanksLast()
+    {
+        var pack = Site.Pack("rank.bin", RandomNumberGenerator.GetBytes(1000));
+        var ranked = await new MirrorSelector(Http).RankAsync(pack.Source.FilePath, [Site.Mirror("dead"), Site.Mirror("")], CancellationToken.None);
+        Assert.Equal(["@127.0.0.1", "dead@127.0.0.1"], ranked.Select(r => r.Mirror.Name));
+        Assert.Equal([true, false], ranked.Select(r => r.Ok));
+    }
+
+    [Fact]
+    public async Task QuickChecksOnlyQuickCheckEntriesFullChecksAllAndCheckHashOffIsSkipped()
+    {
+        var game = Site.TempDir();
+        FileEntry[] files =
+        [
+            Site.Pack("good.txt", "good"),
+            Site.Pack("damaged.txt", "right"),
+            Site.Pack("slow.txt", "right", quickCheck: false),
+            Site.Pack("unchecked.txt", "right", checkHash: false),
+        ];
+        File.WriteAllText(Path.Combine(game, "good.txt"), "good");
+        foreach (var name in new[] { "damaged.txt", "slow.txt", "unchecked.txt" })
+        {
+            File.WriteAllText(Path.Combine(game, name), "wrong");
+        }
+
+        var quick = await Plan(game, CheckMode.Quick, files);
+        var full = await Plan(game, CheckMode.Full, files);
+
+        Assert.Equal(["damaged.txt"], quick.FilesToFetch.Select(f => f.Path));
+        Assert.Equal(["damaged.txt", "slow.txt"], full.FilesToFetch.Select(f => f.Path).Order());
+    }
+
+    [Fact]
+    public async Task AppliesNewAndChangedFilesFallingBackPastADeadMirror()
+    {
+        var game = Site.TempDir();
+        File.WriteAllText(Path.Combine(game, "changed.txt"), "old");
+        var plan = await Plan(game, CheckMode.Full, Site.Pack("data/new.txt", "new file"), Site.Pack("changed.txt", "new content"));
+
+        await Pipeline(Site.TempDir()).ExecuteAsync(plan, [Site.Mirror("dead"), Site.Mirror("")], Site.TempDir(), CancellationToken.None);
+
+        Assert.Equal("new file", File.ReadAllText(Path.Combine(game, "data", "new.txt")));
+        Assert.Equal("new content", File.ReadAllText(Path.Combine(game, "changed.txt")));
+    }
+
+    [Fact]
+    public async Task AFileThatNeverMatchesFailsAfterTheRetriesAndIsRolledBack()
+    {
+        var game = Site.TempDir();
+        File.WriteAllText(Path.Combine(game, "a.txt"), "old a");
+        var bad = Site.Pack("b.txt", "b");
+        bad.Xxh3 = "0123456789abcdef";
+        var plan = await Plan(game, CheckMode.Full, Site.Pack("a.txt", "new a"), bad);
+
+        var ex = await Assert.ThrowsAsync<InvalidDataException>(
+            () => Pipeline(Site.TempDir()).ExecuteAsync(plan, [Site.Mirror("")], Site.TempDir(), CancellationToken.None));
+
+        Assert.Contains("after 3 retries", ex.Message);
+        Assert.Equal(["a.txt"], Directory.GetFileSystemEntries(game).Select(Path.GetFileName));
+        Assert.Equal("old a", File.ReadAllText(Path.Combine(game, "a.txt")));
+    }
+
+    [Fact]
+    public async Task MultiSourceFetchesRangesFromSeveralMirrorsAndChecksTheWhole()
+    {
+        var pack = Site.Pack("big.bin", RandomNumberGenerator.GetBytes(100_000)).Source;
+        var dest = Path.Combine(Site.TempDir(), "big.zip");
+        // Segments that start on the dead mirror move on to the live ones.
+        ConfigMirror[] mirrors = [Site.Mirror("dead"), Site.Mirror(""), Site.Mirror("", "localhost")];
+        var multi = new MultiSourceDownloader(Http);
+
+        await multi.DownloadAsync(pack.FilePath, mirrors, pack.FileSize, pack.FileXxh3, dest, CancellationToken.None, segmentCount: 4, minSegmentSize: 10_000);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Site.Root, pack.FilePath)), File.ReadAllBytes(dest));
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => multi.DownloadAsync(
+            pack.FilePath, mirrors, pack.FileSize, "0123456789abcdef", dest, CancellationToken.None, segmentCount: 4, minSegmentSize: 10_000));
+        Assert.False(File.Exists(dest));
+    }
+}
