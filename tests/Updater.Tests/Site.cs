@@ -49,6 +49,7 @@ public static class Site
     {
         var packPath = Path.Combine(Root, path + ".zip");
         Directory.CreateDirectory(Path.GetDirectoryName(packPath)!);
+        File.Delete(packPath);
         using (var zip = ZipFile.Open(packPath, ZipArchiveMode.Create))
         using (var stream = zip.CreateEntry(Path.GetFileName(path)).Open())
         {
