@@ -56,27 +56,42 @@ public class PipelineTests
         File.WriteAllText(Path.Combine(game, "changed.txt"), "old");
         var plan = await Plan(game, CheckMode.Full, Site.Pack("data/new.txt", "new file"), Site.Pack("changed.txt", "new content"));
 
-        await Pipeline(Site.TempDir()).ExecuteAsync(plan, [Site.Mirror("dead"), Site.Mirror("")], Site.TempDir(), CancellationToken.None);
+        await Execute(plan, Site.Mirror("dead"), Site.Mirror(""));
 
         Assert.Equal("new file", File.ReadAllText(Path.Combine(game, "data", "new.txt")));
         Assert.Equal("new content", File.ReadAllText(Path.Combine(game, "changed.txt")));
     }
 
+    // More files than the queues and workers hold, so a stage whose workers all die must not leave
+    // the stage before it waiting; the time limit turns such a hang into a failure.
+    private static Task Execute(UpdatePlan plan, params ConfigMirror[] mirrors) =>
+        Pipeline(Site.TempDir()).ExecuteAsync(plan, mirrors, Site.TempDir(), CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(30));
+
     [Fact]
-    public async Task AFileThatNeverMatchesFailsAfterTheRetriesAndIsRolledBack()
+    public async Task FilesThatNeverMatchFailAfterTheRetriesAndAreRolledBack()
     {
         var game = Site.TempDir();
         File.WriteAllText(Path.Combine(game, "a.txt"), "old a");
-        var bad = Site.Pack("b.txt", "b");
-        bad.Xxh3 = "0123456789abcdef";
-        var plan = await Plan(game, CheckMode.Full, Site.Pack("a.txt", "new a"), bad);
+        var bad = Enumerable.Range(0, 50).Select(i => Site.Pack($"b{i}.txt", "b")).ToList();
+        bad.ForEach(entry => entry.Xxh3 = "0123456789abcdef");
+        var plan = await Plan(game, CheckMode.Full, [Site.Pack("a.txt", "new a"), .. bad]);
 
-        var ex = await Assert.ThrowsAsync<InvalidDataException>(
-            () => Pipeline(Site.TempDir()).ExecuteAsync(plan, [Site.Mirror("")], Site.TempDir(), CancellationToken.None));
+        var ex = await Assert.ThrowsAsync<InvalidDataException>(() => Execute(plan, Site.Mirror("")));
 
         Assert.Contains("after 3 retries", ex.Message);
         Assert.Equal(["a.txt"], Directory.GetFileSystemEntries(game).Select(Path.GetFileName));
         Assert.Equal("old a", File.ReadAllText(Path.Combine(game, "a.txt")));
+    }
+
+    [Fact]
+    public async Task FailsWithTheDownloadErrorWhenNoMirrorServesThePacks()
+    {
+        var files = Enumerable.Range(0, 50).Select(i => Site.Pack($"c{i}.txt", "c")).ToArray();
+        var plan = await Plan(Site.TempDir(), CheckMode.Full, files);
+
+        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => Execute(plan, Site.Mirror("dead")));
+
+        Assert.Contains("failed on every mirror", ex.Message);
     }
 
     [Fact]

@@ -144,16 +144,18 @@ public sealed class UpdatePipeline
             {
                 try
                 {
-                    // This task is the only writer that closes the unpack queue, so it can
-                    // complete only after every download worker has stopped writing.
+                    // The unpack queue is closed here once every download worker has stopped
+                    // writing (or below, once every unpack worker has stopped reading).
                     await Task.WhenAll(downloadWorkers).ConfigureAwait(false);
                 }
                 finally
                 {
                     // Completing the unpack queue in a finally block lets the unpack workers
                     // finish their loops even when a download worker throws; otherwise they would
-                    // wait forever on an open channel.
+                    // wait forever on an open channel. Closing the download queue does the same
+                    // for the producer when every download worker has died.
                     unpackQueue.Writer.TryComplete();
+                    downloadQueue.Writer.TryComplete();
                 }
             }, ct);
 
@@ -200,8 +202,12 @@ public sealed class UpdatePipeline
                     }
                 }, ct)).ToArray();
 
-            await producer.ConfigureAwait(false);
-            await Task.WhenAll(unpackRunner, Task.WhenAll(unpackWorkers)).ConfigureAwait(false);
+            // When every unpack worker has died, closing their queue stops the download workers
+            // waiting to write to it. Awaiting the later stages first surfaces the first real
+            // error rather than a closed-channel exception it caused upstream.
+            var unpackDone = Task.WhenAll(unpackWorkers);
+            _ = unpackDone.ContinueWith(_ => unpackQueue.Writer.TryComplete(), TaskScheduler.Default);
+            await Task.WhenAll(unpackDone, unpackRunner, producer).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
