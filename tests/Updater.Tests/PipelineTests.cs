@@ -26,7 +26,7 @@ public class PipelineTests
     }
 
     [Fact]
-    public async Task QuickChecksOnlyQuickCheckEntriesFullChecksAllAndCheckHashOffIsSkipped()
+    public async Task QuickChecksOnlyQuickCheckEntriesFullChecksAllAndCheckHashOffIsFetchedOnlyWhenMissing()
     {
         var game = Site.TempDir();
         FileEntry[] files =
@@ -35,6 +35,7 @@ public class PipelineTests
             Site.Pack("damaged.txt", "right"),
             Site.Pack("slow.txt", "right", quickCheck: false),
             Site.Pack("unchecked.txt", "right", checkHash: false),
+            Site.Pack("missing.txt", "right", checkHash: false),
         ];
         File.WriteAllText(Path.Combine(game, "good.txt"), "good");
         foreach (var name in new[] { "damaged.txt", "slow.txt", "unchecked.txt" })
@@ -45,8 +46,8 @@ public class PipelineTests
         var quick = await Plan(game, CheckMode.Quick, files);
         var full = await Plan(game, CheckMode.Full, files);
 
-        Assert.Equal(["damaged.txt"], quick.FilesToFetch.Select(f => f.Path));
-        Assert.Equal(["damaged.txt", "slow.txt"], full.FilesToFetch.Select(f => f.Path).Order());
+        Assert.Equal(["damaged.txt", "missing.txt"], quick.FilesToFetch.Select(f => f.Path).Order());
+        Assert.Equal(["damaged.txt", "missing.txt", "slow.txt"], full.FilesToFetch.Select(f => f.Path).Order());
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Updater.Shared.IO;
 using Updater.Shared.Models;
 
 namespace Updater.Shared.Pipeline;
@@ -39,10 +40,13 @@ public sealed class UpdatePlanner
                 var check = Interlocked.Increment(ref done);
                 progress?.Report(new UpdatePlanProgress(entry.Path, check, total));
 
-                // Entries with CheckHash off are neither validated nor fetched.
+                // Entries with CheckHash off are not validated; only a missing one is fetched.
                 if (!entry.CheckHash)
                 {
-                    skipped.Add(entry);
+                    if (File.Exists(SafePath.ResolveUnderRoot(rootPath, entry.Path)))
+                        skipped.Add(entry);
+                    else
+                        toFetch.Add(entry);
                     return;
                 }
 
