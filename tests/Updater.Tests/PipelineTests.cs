@@ -84,6 +84,47 @@ public class PipelineTests
         Assert.Equal("old a", File.ReadAllText(Path.Combine(game, "a.txt")));
     }
 
+    // Calls back on the reporting worker, so a test acts while the run is still going.
+    private sealed class OnReport(Action<PipelineProgress> action) : IProgress<PipelineProgress>
+    {
+        public void Report(PipelineProgress value) => action(value);
+    }
+
+    [Fact]
+    public async Task CancellingAfterSomeFilesWereReplacedRollsThemBack()
+    {
+        var game = Site.TempDir();
+        var files = Enumerable.Range(0, 20).Select(i => Site.Pack($"e{i}.txt", "new")).ToArray();
+        foreach (var file in files) File.WriteAllText(Path.Combine(game, file.Path), "old");
+        var plan = await Plan(game, CheckMode.Full, files);
+        using var cts = new CancellationTokenSource();
+        var pipeline = Pipeline(Site.TempDir());
+        pipeline.Progress = new OnReport(p => { if (p.FilesUnpacked > 0) cts.Cancel(); });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => pipeline.ExecuteAsync(plan, [Site.Mirror("")], Site.TempDir(), cts.Token));
+
+        Assert.All(files, file => Assert.Equal("old", File.ReadAllText(Path.Combine(game, file.Path))));
+    }
+
+    [Fact]
+    public async Task ARunEndingInASharedScratchFolderLeavesTheOtherRunsFolderAlone()
+    {
+        var scratch = Site.TempDir();
+        var game = Site.TempDir();
+        var other = await Plan(Site.TempDir(), CheckMode.Full, Site.Pack("other.txt", "other"));
+        var plan = await Plan(game, CheckMode.Full, Site.Pack("mine.txt", "mine"));
+        var pipeline = Pipeline(scratch);
+        // The other run starts and ends while this run's pack waits to be unpacked.
+        pipeline.Progress = new OnReport(p =>
+        {
+            if (p.FilesUnpacked == 0) Pipeline(scratch).ExecuteAsync(other, [Site.Mirror("")], scratch, CancellationToken.None).GetAwaiter().GetResult();
+        });
+
+        await pipeline.ExecuteAsync(plan, [Site.Mirror("")], scratch, CancellationToken.None);
+
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(game, "mine.txt")));
+    }
+
     [Fact]
     public async Task FailsWithTheDownloadErrorWhenNoMirrorServesThePacks()
     {

@@ -60,6 +60,8 @@ public sealed class UpdatePipeline
         // parallel run are never reused.
         var runDir = Path.Combine(scratchDir, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(runDir);
+        // The lock file stays open for the run, so the cleanup of a parallel run leaves this folder alone.
+        var runLock = new FileStream(Path.Combine(runDir, ".lock"), FileMode.Create, FileAccess.Write, FileShare.None);
         var rollbackDir = Path.Combine(runDir, ".rollback");
         var rollback = new RollbackManager(rollbackDir);
 
@@ -217,11 +219,14 @@ public sealed class UpdatePipeline
         }
         catch (OperationCanceledException)
         {
+            // Files already replaced are restored before the backups go with the run folder.
+            rollback.Rollback();
             throw;
         }
         finally
         {
             downloadSw.Stop();
+            runLock.Dispose();
             try { Directory.Delete(runDir, recursive: true); } catch { }
         }
 
@@ -348,7 +353,7 @@ public sealed class UpdatePipeline
 
     /// <summary>
     /// Cleanup is best effort. Each subfolder is deleted on its own, so one locked folder does not
-    /// stop the rest from being removed.
+    /// stop the rest from being removed; a folder whose .lock another run holds open is in use and stays.
     /// </summary>
     private static void CleanupScratch(string scratchDir)
     {
@@ -356,7 +361,12 @@ public sealed class UpdatePipeline
         {
             foreach (var entry in Directory.GetDirectories(scratchDir))
             {
-                try { Directory.Delete(entry, recursive: true); } catch { }
+                try
+                {
+                    using (new FileStream(Path.Combine(entry, ".lock"), FileMode.Open, FileAccess.Write, FileShare.None)) { }
+                    Directory.Delete(entry, recursive: true);
+                }
+                catch { }
             }
         }
         catch
