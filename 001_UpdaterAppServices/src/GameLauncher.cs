@@ -79,7 +79,11 @@ public sealed class GameLauncher : IGameLauncher
             return -1;
         }
 
-        _log.LogInformation("Launched game pid={Pid} from {Exe}.", proc.Id, exePath);
-        return proc.Id;
+        // Only the handle is released; the game keeps running.
+        using (proc)
+        {
+            _log.LogInformation("Launched game pid={Pid} from {Exe}.", proc.Id, exePath);
+            return proc.Id;
+        }
     }
 }
