@@ -63,14 +63,14 @@ public sealed class MirrorProbe
             }
 
             sw.Stop();
-            // This is the whole probe time in milliseconds (headers plus body), not seconds; it is
-            // stored as the latency.
-            double sec = sw.Elapsed.TotalMilliseconds;
+            // This is the whole probe time in milliseconds (headers plus body); it is stored as the
+            // latency.
+            double elapsedMs = sw.Elapsed.TotalMilliseconds;
             // Bytes per second: 262144 bytes in 500 ms gives 524288 B/s. A zero elapsed time gives
             // 0 rather than dividing by zero.
-            double bps = sec > 0 ? (bytes * 1000.0 / sec) : 0;
+            double bps = elapsedMs > 0 ? (bytes * 1000.0 / elapsedMs) : 0;
 
-            return MirrorProbeResult.Success(mirror, sec, bps);
+            return MirrorProbeResult.Success(mirror, elapsedMs, bps);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
