@@ -136,7 +136,7 @@ public sealed class UpdatePipeline
                         // Speed is the total of bytes downloaded divided by the time elapsed, for
                         // example 100 MiB over 4 s gives 25 MiB/s. The 1 ms floor avoids dividing
                         // by zero at the start.
-                        var speed = (double)downloadBytes / Math.Max(downloadSw.Elapsed.TotalSeconds, 0.001);
+                        var speed = downloadBytes / Math.Max(downloadSw.Elapsed.TotalSeconds, 0.001);
                         Report(entry.Path, d, Volatile.Read(ref unpacked), total, speed);
                         await unpackQueue.Writer.WriteAsync((entry, packPath), ct).ConfigureAwait(false);
                     }
@@ -197,7 +197,7 @@ public sealed class UpdatePipeline
                             Interlocked.Add(ref unpackBytes, entry.Size);
                             // The unpack report also shows download throughput. The unpackBytes
                             // total is not used in this value.
-                            var speed = (double)downloadBytes / Math.Max(downloadSw.Elapsed.TotalSeconds, 0.001);
+                            var speed = downloadBytes / Math.Max(downloadSw.Elapsed.TotalSeconds, 0.001);
                             Report(entry.Path, Volatile.Read(ref downloaded), u, total, speed);
                             break;
                         }
